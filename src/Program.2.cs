@@ -78,8 +78,27 @@ if (transport == "HTTP" || transport == "STREAMABLEHTTP" || transport == "SSE")
     builder.WebHost.UseUrls(httpUrls);
 }
 
-builder.Services.AddMcpServer()
+var mcpServer = builder.Services.AddMcpServer()
+    .WithTools<SYSAFEN_HelpTools>()
+    .WithTools<SYSAFEN_StrategyTools>()
+    .WithTools<SYSAFEN_LegGroupTools>()
+    .WithTools<SYSAFEN_LegTools>()
+    .WithTools<SYSAFEN_TriggerTools>()
+    .WithTools<SYSAFEN_PortfolioTools>()
+    .WithTools<SYSAFEN_RunExecutionTools>()
+    .WithTools<SYSAFEN_RunStatsTools>()
+    .WithTools<SYSAFEN_SpecDebugTools>()
+    .WithTools<SYSAFEN_StrategySpecSchemaTools>()
+    .WithTools<SYSAFEN_EventTools>()
     .WithTools<SYSAFEN_ApplySpecTools>();
+if (transport == "HTTP" || transport == "STREAMABLEHTTP" || transport == "SSE")
+{
+    mcpServer.WithHttpTransport();
+}
+else
+{
+    mcpServer.WithStdioServerTransport();
+}
 
 var settings = SYSAFEN_DatabaseSettings.Load(configuration, logger: null);
 var dataDbConnectionString = Environment.GetEnvironmentVariable("SYSAFEN_DATA_DB_CONNECTION");
@@ -162,6 +181,7 @@ SYSAFEN_DatabaseService.ConnectionStringResolver = ctx =>
 // Register the database service
 builder.Services.AddSingleton(sp => new SYSAFEN_DatabaseService(connectionString));
 builder.Services.AddSingleton<SYSAFEN_StrategySpecParser>();
+builder.Services.AddSingleton<DalvaRia.Specs.Validation.SYSAFEN_StrategySpecPreflightValidator>();
 builder.Services.AddSingleton<SYSAFEN_StrategySpecApplyService>();
 builder.Services.AddSingleton<SYSAFEN_StrategySpecExportService>();
 builder.Services.AddSingleton(sp => new SYSAFEN_EventTools(

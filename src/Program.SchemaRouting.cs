@@ -13,14 +13,15 @@ internal static class ProgramSchemaRouting
 {
     /// <summary>
     /// Validates schema name to prevent SQL injection
-    /// Only allows User_* schemas with alphanumeric and underscore characters
+    /// Only allows User_* and Project_* schemas with alphanumeric and underscore characters
     /// </summary>
     internal static bool IsSafeSchemaName(string schema)
     {
         if (string.IsNullOrWhiteSpace(schema))
             return false;
         
-        if (!schema.StartsWith("User_", StringComparison.OrdinalIgnoreCase))
+        if (!schema.StartsWith("User_", StringComparison.OrdinalIgnoreCase)
+            && !schema.StartsWith("Project_", StringComparison.OrdinalIgnoreCase))
             return false;
         
         return schema.All(c => char.IsLetterOrDigit(c) || c == '_');

@@ -136,12 +136,13 @@ ENTERPRISE:
                 new { backtest_start_date, backtest_end_date });
         }
 
-        // Anonymous-type property names become the JSON keys, so this writes snake_case keys such
-        // as "backtest_start_date".
+        // Anonymous-type property names become the JSON keys: the dates go under
+        // "backtestStartDate"/"backtestEndDate", the keys that update_strategy, show_strategy_details
+        // and create_every_minute_when_true_trigger read.
         var configJson = JsonSerializer.Serialize(new
         {
-            backtest_start_date,
-            backtest_end_date,
+            backtestStartDate = backtest_start_date,
+            backtestEndDate = backtest_end_date,
             trade_fee,
             use_margin,
             margin_value,
