@@ -14,9 +14,11 @@ public sealed class SYSAFEN_ConnectionContext
 
 /// <summary>
 /// The database access of all tools. Every call opens its connection with the string that
-/// ConnectionStringResolver gives for the current request (schema routing).
+/// ConnectionStringResolver gives for the current request (schema routing). The create methods
+/// of legs, indicators and triggers are virtual, so the spec apply can have the tools build a row
+/// without storing it.
 /// </summary>
-public sealed class SYSAFEN_DatabaseService
+public class SYSAFEN_DatabaseService
 {
     public static Func<SYSAFEN_ConnectionContext?, string>? ConnectionStringResolver { get; set; }
 
@@ -94,7 +96,7 @@ public sealed class SYSAFEN_DatabaseService
     public Task<List<SYSAFEN_LegRow>> ListLegsAsync(long groupId) =>
         QueryAsync("SELECT * FROM leg WHERE leg_group_id=@id ORDER BY id", ReadLeg, ("@id", groupId));
 
-    public Task<long> CreateLegAsync(long group_id, string executionType, string optionType, string criterionName, decimal criterionValue1,
+    public virtual Task<long> CreateLegAsync(long group_id, string executionType, string optionType, string criterionName, decimal criterionValue1,
         decimal criterionValue2, bool highestInRange, long? dependLegId, decimal? stopLossPct, decimal? takeProfitPct, bool stopLossUseHigh,
         decimal? slippage, string? dslExitJson = null) =>
         InsertAsync("INSERT INTO leg (leg_group_id, execution_type, option_type, criterion_name, criterion_value1, criterion_value2, highest_in_range, depend_leg_id, stop_loss_pct, take_profit_pct, stop_loss_use_high, slippage, dsl_exit_json) " +
@@ -125,7 +127,7 @@ public sealed class SYSAFEN_DatabaseService
     public async Task<SYSAFEN_IndicatorRow?> GetIndicatorDetailAsync(long indicatorId) =>
         (await QueryAsync("SELECT * FROM indicator WHERE id=@id", ReadIndicator, ("@id", indicatorId))).FirstOrDefault();
 
-    public Task<long> CreateIndicatorAsync(long strategyId, string name, string type, string indicatorType, int accuracyMs, string configJson) =>
+    public virtual Task<long> CreateIndicatorAsync(long strategyId, string name, string type, string indicatorType, int accuracyMs, string configJson) =>
         InsertAsync("INSERT INTO indicator (strategy_id, name, type, indicator_type, accuracy_ms, config_json) VALUES (@strategy, @name, @type, @indicator_type, @accuracy, @config)",
             ("@strategy", strategyId), ("@name", name), ("@type", type), ("@indicator_type", indicatorType), ("@accuracy", accuracyMs), ("@config", configJson));
 
@@ -146,7 +148,7 @@ public sealed class SYSAFEN_DatabaseService
             TriggerJson = V<string>(r, "trigger_json") ?? ""
         }, ("@id", indicatorId));
 
-    public Task<long> CreateTriggerAsync(long indicatorId, string name, string triggerType, string triggerJson) =>
+    public virtual Task<long> CreateTriggerAsync(long indicatorId, string name, string triggerType, string triggerJson) =>
         InsertAsync("INSERT INTO indicator_trigger (indicator_id, trigger_name, trigger_type, trigger_json) VALUES (@indicator, @name, @type, @json)",
             ("@indicator", indicatorId), ("@name", name), ("@type", triggerType), ("@json", triggerJson));
 
