@@ -89,7 +89,10 @@ var mcpServer = builder.Services.AddMcpServer()
     .WithTools<SYSAFEN_RunStatsTools>()
     .WithTools<SYSAFEN_SpecDebugTools>()
     .WithTools<SYSAFEN_StrategySpecSchemaTools>()
-    .WithTools<SYSAFEN_EventTools>()
+    // SYSAFEN_EventTools takes the data DB settings, so its instance comes from the registration below.
+    .WithTools(typeof(SYSAFEN_EventTools).GetMethods()
+        .Where(m => m.GetCustomAttribute<McpServerToolAttribute>() != null)
+        .Select(m => McpServerTool.Create(m, r => r.Services!.GetRequiredService<SYSAFEN_EventTools>())))
     .WithTools<SYSAFEN_ApplySpecTools>();
 if (transport == "HTTP" || transport == "STREAMABLEHTTP" || transport == "SSE")
 {
@@ -186,7 +189,7 @@ builder.Services.AddSingleton<SYSAFEN_StrategySpecApplyService>();
 builder.Services.AddSingleton<SYSAFEN_StrategySpecExportService>();
 builder.Services.AddSingleton(sp => new SYSAFEN_EventTools(
     sp.GetRequiredService<SYSAFEN_DatabaseService>(),
-    dataDbConnectionString ?? "",
+    SYSAFEN_MariaDbCollationInterceptor.Apply(dataDbConnectionString),
     dataDbSchemaName));
 builder.Services.AddHttpContextAccessor();
 

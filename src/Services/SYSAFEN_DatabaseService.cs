@@ -31,8 +31,8 @@ public class SYSAFEN_DatabaseService
         _connectionString = connectionString;
     }
 
-    public string UserSchemaConnectionString =>
-        ConnectionStringResolver?.Invoke(new SYSAFEN_ConnectionContext { Http = _httpContextAccessor.HttpContext }) ?? _connectionString;
+    public string UserSchemaConnectionString => SYSAFEN_MariaDbCollationInterceptor.Apply(
+        ConnectionStringResolver?.Invoke(new SYSAFEN_ConnectionContext { Http = _httpContextAccessor.HttpContext }) ?? _connectionString);
 
     // ---------------- Strategies ----------------
 
