@@ -101,6 +101,8 @@ if (transport == "HTTP" || transport == "STREAMABLEHTTP" || transport == "SSE")
 else
 {
     mcpServer.WithStdioServerTransport();
+    // The web host still starts over stdio: a free loopback port keeps a second instance from failing on 5000.
+    builder.WebHost.UseUrls("http://127.0.0.1:0");
 }
 
 var settings = SYSAFEN_DatabaseSettings.Load(configuration, logger: null);
