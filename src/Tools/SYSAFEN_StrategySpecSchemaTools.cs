@@ -87,13 +87,13 @@ public sealed class SYSAFEN_StrategySpecSchemaTools
                 type = new[] { "weekday", "date_range", "simple", "condition", "schedule", "interval" },
                 weekday_bitmask = new
                 {
-                    mon = 1,
-                    tue = 2,
-                    wed = 4,
-                    thu = 8,
-                    fri = 16,
-                    sat = 32,
-                    sun = 64,
+                    sun = 1,
+                    mon = 2,
+                    tue = 4,
+                    wed = 8,
+                    thu = 16,
+                    fri = 32,
+                    sat = 64,
                     examples = new[] { "Mo-Mi = 14", "Mo-Fr = 62", "Alle = 127" }
                 },
                 hints = new[]
