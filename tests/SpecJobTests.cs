@@ -132,6 +132,20 @@ public sealed class SpecJobTests
     }
 
     [Fact]
+    public async Task Json_string_entry_point_applies_like_the_tool()
+    {
+        var db = new DalvaRia.Services.SYSAFEN_DatabaseService(DalvaRia.Services.SYSAFEN_MariaDbCollationInterceptor.Apply(_server.ConnectionString("User_test")));
+        var parser = new DalvaRia.Specs.SYSAFEN_StrategySpecParser();
+        var tools = new DalvaRia.Tools.SYSAFEN_ApplySpecTools(
+            new DalvaRia.Specs.SYSAFEN_StrategySpecApplyService(db, parser, new DalvaRia.Specs.Validation.SYSAFEN_StrategySpecPreflightValidator()),
+            new DalvaRia.Specs.SYSAFEN_StrategySpecExportService(db), parser);
+
+        var result = JsonDocument.Parse(await tools.ApplyStrategySpecJsonString(Spec("json_string").ToJsonString())).RootElement;
+        Assert.Equal(7, Count(result, "created"));
+        Assert.Equal("SPEC_JSON_INVALID", JsonDocument.Parse(await tools.ApplyStrategySpecJsonString("{")).RootElement.GetProperty("code").GetString());
+    }
+
+    [Fact]
     public async Task Apply_refuses_an_invalid_spec_and_writes_nothing()
     {
         var spec = Spec("apply_invalid");

@@ -102,6 +102,10 @@ public sealed class StartTests
             {
                 await ServerFixture.Call(project, "create_strategy", new { name = "routed to project" });
             }
+            await using (var connection = await Connect("X-SYSAFEN-Connection", _server.ConnectionString("User_x")))
+            {
+                await ServerFixture.Call(connection, "create_strategy", new { name = "routed by connection" });
+            }
             await using (var bad = await Connect("X-SYSAFEN-Schema", "bad"))
             {
                 var result = await bad.CallToolAsync("list_strategies");
@@ -109,8 +113,9 @@ public sealed class StartTests
             }
 
             Assert.Single(await _server.Sql("User_x", "SELECT id FROM strategy WHERE name='routed to user'"));
+            Assert.Single(await _server.Sql("User_x", "SELECT id FROM strategy WHERE name='routed by connection'"));
             Assert.Single(await _server.Sql("Project_abc", "SELECT id FROM strategy WHERE name='routed to project'"));
-            Assert.Empty(await _server.Sql("User_test", "SELECT id FROM strategy WHERE name LIKE 'routed to%'"));
+            Assert.Empty(await _server.Sql("User_test", "SELECT id FROM strategy WHERE name LIKE 'routed %'"));
         }
         finally
         {

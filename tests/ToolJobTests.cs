@@ -38,7 +38,10 @@ public sealed class ToolJobTests
         Assert.Contains("Backtest Start: 2023-01-02", details);
         Assert.Contains("Backtest Ende: 2023-09-30", details);
 
+        var group = Id(await Call("create_leg_group", new { strategy_id = id, name = "G" }));
+        var indicator = Id(await Call("create_data_indicator", new { strategy_id = id, name = "SPX", data_source = "SPX_MINUTE" }));
         Assert.True((await Call("delete_strategy", new { strategy_id = id })).GetProperty("ok").GetBoolean());
+        Assert.Empty(await _server.Sql("User_test", "SELECT id FROM leg_group WHERE id=@g UNION SELECT id FROM indicator WHERE id=@i", ("@g", group), ("@i", indicator)));
         Assert.Equal("NOT_FOUND", Code(await Call("delete_strategy", new { strategy_id = id })));
         Assert.Equal("VALIDATION_ERROR", Code(await Call("create_strategy", new { name = "x", backtest_start_date = "2024-01-01", backtest_end_date = "2023-01-01" })));
     }
