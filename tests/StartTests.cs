@@ -32,7 +32,7 @@ public sealed class StartTests
     public async Task Stdio_lists_every_tool_and_answers_help()
     {
         var tools = (await _server.Client.ListToolsAsync()).Select(t => t.Name).ToHashSet();
-        Assert.Empty(AllTools.Where(t => !tools.Contains(t)));
+        Assert.All(AllTools, t => Assert.Contains(t, tools));
 
         foreach (var help in new[] { "help_overview", "help_examples", "help_legs", "help_dsl", "help_triggers", "help_leg_criteria" })
         {
