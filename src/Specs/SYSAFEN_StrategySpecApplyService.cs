@@ -242,7 +242,8 @@ public sealed class SYSAFEN_StrategySpecApplyService
                 id ??= await _db.CreateLegGroupAsync(StrategyId, group.Str("name")!, group.Int("quantity") ?? 1, group.Int("contracts_factor") ?? 1,
                     group.Int("min_dte_days"), group.Int("max_dte_days"), group.Dec("stop_loss_pct"), group.Dec("take_profit_pct"),
                     group.Bool("stop_loss_use_high") ?? false, earlyExitMs, group.Dec("slippage"));
-                var updated = await _db.UpdateLegGroupAsync(id.Value, group.Str("name"), group.Int("quantity"), group.Int("contracts_factor"),
+                // A new group gets its dsl_exit_json here, as the create call has none.
+                var updated = (!created || group.Has("dsl_exit_json")) && await _db.UpdateLegGroupAsync(id.Value, group.Str("name"), group.Int("quantity"), group.Int("contracts_factor"),
                     group.Int("min_dte_days"), group.Int("max_dte_days"), group.Dec("stop_loss_pct"), group.Dec("take_profit_pct"),
                     group.Bool("stop_loss_use_high"), earlyExitMs, group.Dec("slippage"), JsonText(group, "dsl_exit_json"),
                     false, false, false, false, false, false, false, false);
@@ -279,11 +280,11 @@ public sealed class SYSAFEN_StrategySpecApplyService
                 }
                 var created = id == null;
                 id ??= await _db.CreateLegAsync(groupId, built.ExecutionType, built.OptionType, built.CriterionName, built.CriterionValue1, built.CriterionValue2,
-                    built.HighestInRange, built.DependLegId, built.StopLossPct, built.TakeProfitPct, built.StopLossUseHigh, built.Slippage);
-                var updated = await _db.UpdateLegAsync(id.Value, built.ExecutionType, built.OptionType, built.CriterionName, built.CriterionValue1, built.CriterionValue2,
+                    built.HighestInRange, built.DependLegId, built.StopLossPct, built.TakeProfitPct, built.StopLossUseHigh, built.Slippage, JsonText(leg, "dsl_exit_json"));
+                var updated = !created && await _db.UpdateLegAsync(id.Value, built.ExecutionType, built.OptionType, built.CriterionName, built.CriterionValue1, built.CriterionValue2,
                     built.HighestInRange, built.DependLegId, built.StopLossPct, built.TakeProfitPct, built.StopLossUseHigh, built.Slippage, JsonText(leg, "dsl_exit_json"),
                     built.DependLegId == null, false, false, false, false, false);
-                await Record("legs", leg.Key!, id.Value, created, updated && !created);
+                await Record("legs", leg.Key!, id.Value, created, updated);
             }
             return null;
         }
