@@ -339,7 +339,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.
             return result;
         }
 
-        private static string ApplyServerSideSpecDefaults(string specJsonText, SYSAFEN_ApplyContext? ctx, string contextJsonText)
+        private static string ApplyServerSideSpecDefaults(string specJsonText, SYSAFEN_ApplyContext? ctx, string? contextJsonText)
         {
             if (string.IsNullOrWhiteSpace(specJsonText)) return specJsonText;
 
