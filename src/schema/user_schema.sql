@@ -63,8 +63,8 @@ CREATE TABLE IF NOT EXISTS indicator_trigger (
   FOREIGN KEY (indicator_id) REFERENCES indicator(id) ON DELETE CASCADE
 );
 
--- Keys of apply_strategy_spec / export_strategy_spec: entity_type is strategy, leg_group, leg,
--- indicator or trigger.
+-- Keys of apply_strategy_spec / export_strategy_spec: entity_type is strategy, leg_groups, legs,
+-- indicators or triggers.
 CREATE TABLE IF NOT EXISTS spec_key_map (
   entity_type VARCHAR(32) NOT NULL,
   entity_id BIGINT NOT NULL,
@@ -96,7 +96,7 @@ CREATE TABLE IF NOT EXISTS strategy_run_trade (
   pnl DECIMAL(18,4) NOT NULL,
   fees DECIMAL(18,4) NOT NULL DEFAULT 0,
   slippage DECIMAL(18,4) NOT NULL DEFAULT 0,
-  stop_loss_amount DECIMAL(18,4) NULL,
+  stop_loss_amount DECIMAL(18,4) NULL COMMENT 'a positive amount: a loss with exit_reason stop_loss is capped at it; NULL or <= 0 caps nothing',
   exit_reason VARCHAR(32) NULL,
   FOREIGN KEY (run_id) REFERENCES strategy_run(id) ON DELETE CASCADE
 );
