@@ -16,7 +16,6 @@ public sealed class SYSAFEN_DatabaseSettings
         {
             raw = configuration["SYSAFEN_DATABASE_CONNECTION"];
         }
-        logger?.LogInformation("SYSAFEN_DATABASE_CONNECTION present={Present}", !string.IsNullOrWhiteSpace(raw));
         return new SYSAFEN_DatabaseSettings { RawConnectionString = raw?.Trim() };
     }
 

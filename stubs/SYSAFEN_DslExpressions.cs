@@ -116,12 +116,6 @@ public sealed class SYSAFEN_DslOpeningRangeExpression : SYSAFEN_DslExpression
 public sealed class SYSAFEN_DslIntradayBucketStatExpression : SYSAFEN_DslExpression
 {
     public string DataSource { get; init; } = "";
-    public string Metric { get; init; } = "";
-    public int? LookbackYears { get; init; }
-    public string? FromDate { get; init; }
-    public string? ToDate { get; init; }
-    public int? Weekday { get; init; }
-    public int? WeekdayBitmask { get; init; }
 }
 
 public enum SYSAFEN_DslOptionQuoteField
@@ -139,10 +133,9 @@ public enum SYSAFEN_DslOptionQuoteField
     OpenInterest
 }
 
-/// <summary>The option_quote selector as given in the spec (which contract to read).</summary>
+/// <summary>The option_quote selector (which contract to read); the tools show only its type.</summary>
 public sealed class SYSAFEN_DslOptionSelector
 {
-    public System.Text.Json.JsonElement Raw { get; init; }
 }
 
 public sealed class SYSAFEN_DslOptionQuoteExpression : SYSAFEN_DslExpression

@@ -154,16 +154,11 @@ public sealed class SYSAFEN_DslSpec
                 }
                 return new SYSAFEN_DslOpeningRangeExpression { Expression = Child(el, "expr", path), Minutes = PositiveInt(el, "minutes", path), Mode = mode };
             case "intraday_bucket_stat":
-                return new SYSAFEN_DslIntradayBucketStatExpression
-                {
-                    DataSource = Required(el, "data_source", path),
-                    Metric = OneOf(el, "metric", path, new[] { "close_minus_open", "minute_close_minus_open" }),
-                    LookbackYears = OptionalInt(el, "lookback_years", path),
-                    FromDate = Text(el, "from_date"),
-                    ToDate = Text(el, "to_date"),
-                    Weekday = OptionalInt(el, "weekday", path),
-                    WeekdayBitmask = OptionalInt(el, "weekday_bitmask", path)
-                };
+                // Only data_source is read; metric and the whole numbers are checked.
+                var bucketSource = Required(el, "data_source", path);
+                OneOf(el, "metric", path, new[] { "close_minus_open", "minute_close_minus_open" });
+                foreach (var name in new[] { "lookback_years", "weekday", "weekday_bitmask" }) OptionalInt(el, name, path);
+                return new SYSAFEN_DslIntradayBucketStatExpression { DataSource = bucketSource };
             case "option_quote":
                 if (!el.TryGetProperty("selector", out var selector) || selector.ValueKind != JsonValueKind.Object)
                 {
@@ -176,7 +171,6 @@ public sealed class SYSAFEN_DslSpec
                 }
                 return new SYSAFEN_DslOptionQuoteExpression
                 {
-                    Selector = new SYSAFEN_DslOptionSelector { Raw = selector.Clone() },
                     Field = quoteField,
                     Granularity = OneOf(el, "granularity", path, new[] { "MINUTE", "DAY" })
                 };

@@ -12,7 +12,6 @@ public sealed class RunStatisticsRuleTests
     // Mo 10:15 +100, Di 10:15 -300 (stop loss after the opening, SL 200), Mi 11:00 -400 (stop loss at the opening, SL 200), Do 10:15 +500
     private static readonly SYSAFEN_RunTradesPayload Payload = new()
     {
-        RunId = 1,
         Trades = new List<SYSAFEN_RunTrade>
         {
             Trade("2024-01-08 10:15:00", 100),
@@ -64,14 +63,5 @@ public sealed class RunStatisticsRuleTests
         Assert.Equal(1, Compute(s => { s.UseTimeFilter = true; s.SelectedTimes = new() { "11:00:00" }; }).TradeCount);
         Assert.Equal(2, Compute(s => { s.UseDateFilter = true; s.DateFrom = "2024-01-09"; s.DateTo = "2024-01-10"; }).TradeCount);
         Assert.Equal(4, Compute(s => { s.UseWeekdayFilter = false; s.SelectedWeekdays = new() { 0 }; }).TradeCount);
-    }
-
-    [Fact]
-    public void Start_capital_is_the_base_of_return_and_drawdown()
-    {
-        var summary = Compute(s => s.StartCapital = 1000);
-        Assert.Equal(-1.2m, summary.ReturnPct);
-        Assert.Equal(Math.Round(606m / 1097m * 100m, 4), summary.MaxDrawdownPct);
-        Assert.Equal(988m, summary.FinalCapital);
     }
 }

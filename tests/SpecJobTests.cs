@@ -84,7 +84,8 @@ public sealed class SpecJobTests
     [Fact]
     public async Task Apply_builds_a_run_ready_strategy_idempotently()
     {
-        var first = await Apply(Spec("apply_main"));
+        // Clients also send spec_json as a JSON string.
+        var first = await _server.Call("apply_strategy_spec", new { spec_json = Spec("apply_main").ToJsonString() });
         Assert.True(first.GetProperty("ok").GetBoolean(), first.ToString());
         Assert.Equal(7, Count(first, "created"));
         var strategy = first.GetProperty("strategy_id").GetInt64();
@@ -126,9 +127,18 @@ public sealed class SpecJobTests
         merge["apply_mode"] = "desired_state";
         var desired = await Apply(merge);
         Assert.Equal(1, desired.GetProperty("deleted").GetProperty("triggers").GetInt32());
-        var triggers = (await _server.Call("list_indicators_and_triggers", new { strategy_id = first.GetProperty("strategy_id").GetInt64() }))
+        var strategy = first.GetProperty("strategy_id").GetInt64();
+        var triggers = (await _server.Call("list_indicators_and_triggers", new { strategy_id = strategy }))
             .GetProperty("data").GetProperty("indicators")[0].GetProperty("triggers");
         Assert.Equal("entry", Assert.Single(triggers.EnumerateArray()).GetProperty("name").GetString());
+
+        // A key whose kind changes gets the type of its new kind.
+        merge["indicators"]![0] = JsonNode.Parse("""{ "key": "gap", "kind": "data", "name": "Gap", "data_source": "SPX_SECOND" }""");
+        Assert.Equal(1, (await Apply(merge)).GetProperty("updated").GetProperty("indicators").GetInt32());
+        var indicator = (await _server.Call("list_indicators_and_triggers", new { strategy_id = strategy })).GetProperty("data").GetProperty("indicators")[0];
+        Assert.Equal(("SYSAFEN_DataIndicator", "DataIndicator"), (indicator.GetProperty("type").GetString(), indicator.GetProperty("indicator_type").GetString()));
+        var exported = (await _server.Call("export_strategy_spec", new { strategy_id = strategy })).GetProperty("spec").GetProperty("indicators")[0];
+        Assert.Equal(("data", "SPX_SECOND"), (exported.GetProperty("kind").GetString(), exported.GetProperty("data_source").GetString()));
     }
 
     [Fact]

@@ -47,6 +47,7 @@ public sealed class SpecRuleTests
     [InlineData("leg_to_leg_without_depend", "SPEC_LEG_TO_LEG_MISSING_DEPEND_LEG")]
     [InlineData("unknown_dependent_indicator", "SPEC_UNKNOWN_REFERENCE")]
     [InlineData("bad_dsl", "SPEC_DSL_INVALID")]
+    [InlineData("debug_value_series", "DSL_DEBUGVALUESERIES_NOT_SUPPORTED")]
     [InlineData("bad_dates", "SPEC_INVALID_DATE")]
     public void Required_fields_keys_and_references_are_checked(string breakage, string expectedCode)
     {
@@ -61,6 +62,7 @@ public sealed class SpecRuleTests
                 case "leg_to_leg_without_depend": spec["legs"]![1]!.AsObject().Remove("depend_leg_key"); break;
                 case "unknown_dependent_indicator": Triggers(spec)[1]!["dependent_indicator_key"] = "nope"; break;
                 case "bad_dsl": spec["indicators"]![0]!["dsl_json"] = JsonNode.Parse("""{"expression":{"kind":"nope"}}"""); break;
+                case "debug_value_series": spec["indicators"]![0]!["dsl_json"]!["dslSpec"]!["debugValueSeries"] = new JsonArray(); break;
                 case "bad_dates": spec["strategy"]!["backtest_end_date"] = "2022-01-01"; break;
             }
         });
@@ -157,22 +159,13 @@ public sealed class SpecRuleTests
     }
 
     [Fact]
-    public void Schedule_host_pass_folds_only_a_host_that_carries_nothing_but_the_schedule()
+    public void Schedule_host_pass_keeps_a_host_whose_value_is_compared()
     {
+        // The folding of a bare host is the dry run's (SpecJobTests); compared by value, the host's value matters: it stays.
         var spec = SpecJobTests.Spec("host");
         spec["indicators"]!.AsArray().Add(JsonNode.Parse("""{"key":"host","kind":"data","name":"Host","data_source":"SPX_MINUTE"}"""));
         Triggers(spec)[0]!["indicator_key"] = "host";
         Triggers(spec)[1]!["dependent_indicator_key"] = "host";
-
-        Assert.True(SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(spec.ToJsonString(), out var json, out var actions));
-        var folded = Parse(JsonNode.Parse(json)!.AsObject());
-        Assert.Equal(new[] { "gap" }, folded.Indicators.Select(i => i.Key));
-        Assert.All(folded.Triggers, t => Assert.Equal("gap", t.Str("indicator_key")));
-        Assert.Equal("gap", folded.Triggers[1].Str("dependent_indicator_key"));
-        Assert.Single(actions);
-        Assert.True(Validator.Validate(folded).IsOk);
-
-        // Compared by value, the host's value matters: it stays.
         Triggers(spec)[1]!["compare_to_value"] = false;
         Assert.False(SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(spec.ToJsonString(), out _, out _));
     }

@@ -134,7 +134,7 @@ public sealed class ToolJobTests
         {
             await Call("create_weekday_trigger", new { indicator_id = host, name = "W", from_date = "2023-01-02", to_date = "2023-06-30", weekday_bitmask = 42, times_of_day = "9:35,14:30", use_floating = true, floating_max_attempts = 3 }),
             await Call("create_date_range_trigger", new { indicator_id = host, name = "D", from_date = "2023-01-02", to_date = "2023-02-01", times_of_day = "9:35" }),
-            await Call("create_simple_trigger", new { indicator_id = host, name = "S", timestamps = "2023-01-03 10:00" }),
+            await Call("create_simple_trigger", new { indicator_id = host, name = "S", timestamps = "2023-01-03 10:00, 2023-01-05 14:30" }),
             await Call("create_interval_trigger", new { indicator_id = host, name = "I", interval_minutes = 3, max_hits_per_day = 2 }),
             await Call("create_every_minute_when_true_trigger", new { indicator_id = host, name = "E", min_gap_minutes = 5 }),
             await Call("create_condition_trigger", new { indicator_id = host, dependent_indicator_id = host, condition = "GreaterThan", compare_to_value = true, target_value = 0.5, target_value_unit = "percent" })
@@ -142,7 +142,13 @@ public sealed class ToolJobTests
         Assert.All(created, c => Assert.True(c.GetProperty("ok").GetBoolean(), c.ToString()));
         Assert.Equal("Mo, Mi, Fr", created[0].GetProperty("data").GetProperty("weekdays").GetString());
         Assert.Equal(0.005m, created[5].GetProperty("data").GetProperty("target_value").GetDecimal());
-        var every = JsonDocument.Parse(JsonDocument.Parse(created[4].GetProperty("data").GetProperty("main_trigger_json").GetString()!).RootElement.GetProperty("mainTriggerJson").GetString()!).RootElement;
+        // The main trigger's own JSON, as stored.
+        async Task<JsonElement> StoredMain(JsonElement trigger) => JsonDocument.Parse(JsonDocument.Parse((string)(await _server.Sql("User_test",
+            "SELECT trigger_json FROM indicator_trigger WHERE id=@id", ("@id", trigger.GetProperty("id").GetInt64())))[0]["trigger_json"]!).RootElement.GetProperty("mainTriggerJson").GetString()!).RootElement;
+        Assert.Equal(new[] { "2023-01-03 10:00", "2023-01-05 14:30" }, (await StoredMain(created[2])).GetProperty("timestamps").EnumerateArray().Select(t => t.GetString()));
+        var interval = await StoredMain(created[3]);
+        Assert.Equal((180000, 2), (interval.GetProperty("intervalMs").GetInt32(), interval.GetProperty("maxHits").GetInt32()));
+        var every = await StoredMain(created[4]);
         Assert.Equal(300000, every.GetProperty("intervalMs").GetInt32());
         Assert.Contains("2023-01-02T09:30:00", every.GetProperty("mainTriggerJson").GetString());
 

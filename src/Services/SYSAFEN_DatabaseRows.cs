@@ -116,7 +116,6 @@ public sealed class SYSAFEN_EnqueueResult
 public sealed class SYSAFEN_RunTrade
 {
     public DateTime OpenTs { get; init; }
-    public DateTime? CloseTs { get; init; }
     public decimal Pnl { get; init; }
     public decimal Fees { get; init; }
     public decimal Slippage { get; init; }
@@ -126,6 +125,5 @@ public sealed class SYSAFEN_RunTrade
 
 public sealed class SYSAFEN_RunTradesPayload
 {
-    public long RunId { get; init; }
     public List<SYSAFEN_RunTrade> Trades { get; init; } = new();
 }

@@ -131,8 +131,9 @@ public class SYSAFEN_DatabaseService
         InsertAsync("INSERT INTO indicator (strategy_id, name, type, indicator_type, accuracy_ms, config_json) VALUES (@strategy, @name, @type, @indicator_type, @accuracy, @config)",
             ("@strategy", strategyId), ("@name", name), ("@type", type), ("@indicator_type", indicatorType), ("@accuracy", accuracyMs), ("@config", configJson));
 
-    public Task<bool> UpdateIndicatorAsync(long indicatorId, string? name, int? accuracyMs, string? configJson = null) =>
-        UpdateAsync("indicator", indicatorId, new Changes().Set("name", name).Set("accuracy_ms", accuracyMs).Set("config_json", configJson));
+    public Task<bool> UpdateIndicatorAsync(long indicatorId, string? name, int? accuracyMs, string? configJson = null, string? type = null, string? indicatorType = null) =>
+        UpdateAsync("indicator", indicatorId, new Changes().Set("name", name).Set("accuracy_ms", accuracyMs).Set("config_json", configJson)
+            .Set("type", type).Set("indicator_type", indicatorType));
 
     /// <summary>Its triggers go with it (ON DELETE CASCADE).</summary>
     public async Task<bool> DeleteIndicatorAsync(long indicatorId) =>
@@ -231,14 +232,13 @@ public class SYSAFEN_DatabaseService
         var trades = await QueryAsync("SELECT * FROM strategy_run_trade WHERE run_id=@id ORDER BY open_ts, id", r => new SYSAFEN_RunTrade
         {
             OpenTs = V<DateTime>(r, "open_ts"),
-            CloseTs = V<DateTime?>(r, "close_ts"),
             Pnl = V<decimal>(r, "pnl"),
             Fees = V<decimal>(r, "fees"),
             Slippage = V<decimal>(r, "slippage"),
             StopLossAmount = V<decimal?>(r, "stop_loss_amount"),
             ExitReason = V<string>(r, "exit_reason")
         }, ("@id", runId));
-        return trades.Count == 0 ? null : new SYSAFEN_RunTradesPayload { RunId = runId, Trades = trades };
+        return trades.Count == 0 ? null : new SYSAFEN_RunTradesPayload { Trades = trades };
     }
 
     // ---------------- Job queue (SYSAFEN.job_queue) ----------------

@@ -48,7 +48,6 @@ public sealed class SYSAFEN_SpecItem
 /// <summary>Strategy spec version 1, as get_strategy_spec_schema describes it.</summary>
 public sealed class SYSAFEN_StrategySpecV1
 {
-    public string Version { get; init; } = "1";
     public string ApplyMode { get; init; } = "merge";
     public SYSAFEN_SpecItem Strategy { get; init; } = null!;
     public List<SYSAFEN_SpecItem> LegGroups { get; init; } = new();
@@ -59,7 +58,6 @@ public sealed class SYSAFEN_StrategySpecV1
     public List<string> DeleteLegs { get; init; } = new();
     public List<string> DeleteIndicators { get; init; } = new();
     public List<string> DeleteTriggers { get; init; } = new();
-    public JsonElement? EnterprisePolicy { get; init; }
 
     /// <summary>The parsed root element.</summary>
     public JsonElement RootRaw { get; init; }
@@ -139,7 +137,6 @@ public sealed class SYSAFEN_StrategySpecParser
 
         spec = new SYSAFEN_StrategySpecV1
         {
-            Version = "1",
             ApplyMode = applyMode,
             Strategy = new SYSAFEN_SpecItem(root.GetProperty("strategy"), -1),
             LegGroups = lists["leg_groups"],
@@ -150,7 +147,6 @@ public sealed class SYSAFEN_StrategySpecParser
             DeleteLegs = deletes["delete_legs"],
             DeleteIndicators = deletes["delete_indicators"],
             DeleteTriggers = deletes["delete_triggers"],
-            EnterprisePolicy = top.Get("enterprise_policy"),
             RootRaw = root
         };
         return true;

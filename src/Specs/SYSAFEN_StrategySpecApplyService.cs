@@ -305,7 +305,7 @@ public sealed class SYSAFEN_StrategySpecApplyService
                 var id = Existing("indicators", indicator.Key!);
                 var created = id == null;
                 id ??= await _db.CreateIndicatorAsync(StrategyId, built.Name, built.Type, built.IndicatorType, built.AccuracyMs ?? accuracy, built.ConfigJson!);
-                var updated = !created && await _db.UpdateIndicatorAsync(id.Value, built.Name, built.AccuracyMs, built.ConfigJson);
+                var updated = !created && await _db.UpdateIndicatorAsync(id.Value, built.Name, built.AccuracyMs, built.ConfigJson, built.Type, built.IndicatorType);
                 await Record("indicators", indicator.Key!, id.Value, created, updated);
             }
             return null;

@@ -302,7 +302,7 @@ Beispiele für Warnungen:
                 {
                     ok = false,
                     error_code = "DSL_DEBUGVALUESERIES_NOT_SUPPORTED",
-                    error = "DSL Spec: 'debugValueSeries' wird nicht unterstützt. Verwende 'debugOutputs' (Name + Expression).",
+                    error = DebugValueSeriesNotSupported,
                     hint = "Beispiel: { dslSpec:{ outputType:'Decimal', expression:{kind:'intraday_bucket_stat',...}, debugOutputs:[{name:'dbg_mo', outputType:'Decimal', expression:{kind:'intraday_bucket_stat',..., weekday_bitmask:2}}, ...] } }"
                 }, new JsonSerializerOptions { WriteIndented = true });
             }
@@ -549,7 +549,9 @@ Beispiele für Warnungen:
         }
     }
 
-    private static bool TryDetectUnsupportedDebugValueSeriesJson(string dslJson)
+    internal const string DebugValueSeriesNotSupported = "DSL Spec: 'debugValueSeries' wird nicht unterstützt. Verwende 'debugOutputs' (Name + Expression).";
+
+    internal static bool TryDetectUnsupportedDebugValueSeriesJson(string dslJson)
     {
         try
         {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using BestBackTester;
+using DalvaRia.Tools;
 
 namespace DalvaRia.Specs.Validation;
 
@@ -166,9 +167,15 @@ public sealed class SYSAFEN_StrategySpecPreflightValidator
                         Error("SPEC_MISSING_FIELD", $"Pflichtfeld '{path}.dsl_json' fehlt.", new { path, field = "dsl_json" });
                         break;
                     }
+                    var dslText = dsl.ValueKind == JsonValueKind.String ? dsl.GetString()! : dsl.GetRawText();
+                    if (SYSAFEN_TriggerTools.TryDetectUnsupportedDebugValueSeriesJson(dslText))
+                    {
+                        Error("DSL_DEBUGVALUESERIES_NOT_SUPPORTED", SYSAFEN_TriggerTools.DebugValueSeriesNotSupported, new { path, key = indicator.Key });
+                        break;
+                    }
                     try
                     {
-                        SYSAFEN_DslSpec.ParseFromConfigJson(dsl.ValueKind == JsonValueKind.String ? dsl.GetString()! : dsl.GetRawText());
+                        SYSAFEN_DslSpec.ParseFromConfigJson(dslText);
                     }
                     catch (Exception ex) when (ex is FormatException or JsonException)
                     {
