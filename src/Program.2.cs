@@ -137,14 +137,21 @@ SYSAFEN_DatabaseService.ConnectionStringResolver = ctx =>
             return connectionString;
         }
 
-        // 1) Optional explicit override
+        // 1) Optional explicit override: only its schema is taken, on the configured server and account
         if (headers.TryGetValue("X-SYSAFEN-Connection", out var rawValue))
         {
             var headerValue = rawValue.ToString();
             if (!string.IsNullOrWhiteSpace(headerValue))
             {
                 SYSAFEN_FileLogger.Log($"[MCP_REQUEST] X-SYSAFEN-Connection={MaskConnectionString(headerValue)}", SYSAFEN_FileLogger.LOGTYPE.INFO);
-                return headerValue;
+                var requested = new MySqlConnectionStringBuilder(headerValue);
+                var configured = new MySqlConnectionStringBuilder(baseConnectionString);
+                if (!IsSafeSchemaName(requested.Database) || !string.Equals(requested.Server, configured.Server, StringComparison.OrdinalIgnoreCase)
+                    || requested.Port != configured.Port || requested.UserID != configured.UserID)
+                {
+                    throw new InvalidOperationException("Invalid X-SYSAFEN-Connection value: it must name the configured server, port and user and a User_<GoogleHash> / Project_<GoogleHash> schema.");
+                }
+                return BuildConnectionStringForSchema(baseConnectionString, requested.Database);
             }
         }
 

@@ -111,6 +111,12 @@ public sealed class StartTests
                 var result = await bad.CallToolAsync("list_strategies");
                 Assert.True(result.IsError);
             }
+            await _server.Sql("User_x", "CREATE DATABASE IF NOT EXISTS plain");
+            await _server.Sql("User_x", "CREATE TABLE IF NOT EXISTS plain.strategy LIKE strategy");
+            await using (var foreign = await Connect("X-SYSAFEN-Connection", _server.ConnectionString("plain")))
+            {
+                Assert.True((await foreign.CallToolAsync("list_strategies")).IsError);
+            }
 
             Assert.Single(await _server.Sql("User_x", "SELECT id FROM strategy WHERE name='routed to user'"));
             Assert.Single(await _server.Sql("User_x", "SELECT id FROM strategy WHERE name='routed by connection'"));

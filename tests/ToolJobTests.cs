@@ -33,6 +33,7 @@ public sealed class ToolJobTests
 
         Assert.True((await Call("update_strategy", new { strategy_id = id, backtest_end_date = "2023-09-30", trade_fee = 2.0 })).GetProperty("ok").GetBoolean());
         Assert.Equal("NO_CHANGES", Code(await Call("update_strategy", new { strategy_id = id, name = "Job Strategies" })));
+        Assert.Equal("VALIDATION_ERROR", Code(await Call("update_strategy", new { strategy_id = id, backtest_end_date = "2022-12-30" })));
 
         var details = (await Call("show_strategy_details", new { strategy_id = id })).GetProperty("data").GetProperty("details").GetString();
         Assert.Contains("Backtest Start: 2023-01-02", details);
@@ -92,10 +93,13 @@ public sealed class ToolJobTests
         Assert.Equal("VALIDATION_ERROR", Code(await Call("create_leg", new { group_id = group, execution_type = "Buy", option_type = "P", criterion_name = "Leg to Leg Strike Offset", criterion_value1 = 10 })));
         Assert.Equal("VALIDATION_ERROR", Code(await Call("quick_sell_put", new { group_id = group, delta = 0.7 })));
 
-        Assert.True((await Call("update_leg", new { leg_id = shortPut, criterion_value1 = -0.2, stop_loss_pct = 2.0 })).GetProperty("ok").GetBoolean());
+        Assert.True((await Call("update_leg", new { leg_id = shortPut, criterion_value1 = 0.2, stop_loss_pct = 2.0 })).GetProperty("ok").GetBoolean());
+        Assert.True((await Call("update_leg", new { leg_id = shortCall, option_type = "P" })).GetProperty("ok").GetBoolean());
+        var signed = await _server.Sql("User_test", "SELECT criterion_value1 FROM leg WHERE id IN (@p, @c) ORDER BY id", ("@p", shortPut), ("@c", shortCall));
+        Assert.Equal(new[] { -0.2m, -0.16m }, signed.Select(r => Convert.ToDecimal(r["criterion_value1"])));
         Assert.True((await Call("update_leg", new { leg_id = protectivePut.GetProperty("id").GetInt64(), clear_depend_leg = true })).GetProperty("ok").GetBoolean());
         Assert.Null((await _server.Sql("User_test", "SELECT depend_leg_id FROM leg WHERE id=@id", ("@id", protectivePut.GetProperty("id").GetInt64())))[0]["depend_leg_id"]);
-        Assert.Equal("NO_CHANGES", Code(await Call("update_leg", new { leg_id = shortPut, criterion_value1 = -0.2 })));
+        Assert.Equal("NO_CHANGES", Code(await Call("update_leg", new { leg_id = shortPut, criterion_value1 = 0.2 })));
 
         Assert.True((await Call("delete_leg", new { leg_id = shortCall })).GetProperty("ok").GetBoolean());
         Assert.Equal("NOT_FOUND", Code(await Call("delete_leg", new { leg_id = shortCall })));

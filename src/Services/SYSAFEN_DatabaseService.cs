@@ -96,6 +96,9 @@ public class SYSAFEN_DatabaseService
     public Task<List<SYSAFEN_LegRow>> ListLegsAsync(long groupId) =>
         QueryAsync("SELECT * FROM leg WHERE leg_group_id=@id ORDER BY id", ReadLeg, ("@id", groupId));
 
+    public async Task<SYSAFEN_LegRow?> GetLegAsync(long legId) =>
+        (await QueryAsync("SELECT * FROM leg WHERE id=@id", ReadLeg, ("@id", legId))).FirstOrDefault();
+
     public virtual Task<long> CreateLegAsync(long group_id, string executionType, string optionType, string criterionName, decimal criterionValue1,
         decimal criterionValue2, bool highestInRange, long? dependLegId, decimal? stopLossPct, decimal? takeProfitPct, bool stopLossUseHigh,
         decimal? slippage, string? dslExitJson = null) =>

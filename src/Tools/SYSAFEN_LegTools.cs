@@ -295,9 +295,25 @@ BEISPIEL: StopLoss entfernen
                     new { got = option_type });
         }
 
+        // Same sign rule as create_leg for Delta and Leg-to-Leg criteria: a put stores negative
+        // values (MaxOffset keeps its maxPrice), a call positive ones, so a put delta updated to
+        // 0.15 is stored as -0.15. A new option type or criterion re-signs the stored values.
+        var current = criterion_value1.HasValue || criterion_value2.HasValue || option_type != null || criterion_name != null
+            ? await _db.GetLegAsync(leg_id) : null;
+        var criterion = criterion_name ?? current?.CriterionName ?? "";
+        if (current != null && new[] { "Delta", "Leg to Leg Strike Offset", "Leg to Leg Strike Offset Closest", "Leg to Leg Strike MaxOffset maxPrice" }
+                .Any(c => c.Equals(criterion, StringComparison.OrdinalIgnoreCase)))
+        {
+            var isPut = (option_type ?? current.OptionType) == "P";
+            var resign = option_type != null || criterion_name != null;
+            if (criterion_value1.HasValue || resign)
+                criterion_value1 = (isPut ? -1 : 1) * Math.Abs(criterion_value1 ?? current.CriterionValue1);
+            if ((criterion_value2.HasValue || resign) && !(isPut && criterion.Equals("Leg to Leg Strike MaxOffset maxPrice", StringComparison.OrdinalIgnoreCase)))
+                criterion_value2 = (isPut ? -1 : 1) * Math.Abs(criterion_value2 ?? current.CriterionValue2);
+        }
+
         // Null arguments mean "leave unchanged". The clear_* flags set fields to NULL or false.
-        // Values pass through as given: there is no sign adjustment and no criterion-name check,
-        // so a put delta updated to 0.15 stays positive.
+        // There is no criterion-name check.
         var updated = await _db.UpdateLegAsync(
             leg_id, execution_type, option_type, criterion_name,
             criterion_value1, criterion_value2, highest_in_range,
@@ -316,8 +332,8 @@ BEISPIEL: StopLoss entfernen
 
         // Liste der geänderten Felder
         var changes = new List<string>();
-        // The change list is built from the arguments, not read back from the database. It lists
-        // what was requested, and a value and its clear flag can both appear.
+        // The change list is built from the arguments (values with the sign they are stored with),
+        // not read back after the update. A value and its clear flag can both appear.
         if (execution_type != null) changes.Add($"Execution: {execution_type}");
         if (option_type != null) changes.Add($"Option: {(option_type == "P" ? "Put" : "Call")}");
         if (criterion_name != null) changes.Add($"Kriterium: {criterion_name}");

@@ -292,8 +292,8 @@ BEISPIEL: Name und Trade Fee ändern
             // Neue Werte setzen (nur wenn angegeben)
             if (backtest_start_date != null)
             {
-                // Dates are only checked for being parseable; the string itself is stored as
-                // given, not normalized.
+                // Dates are checked for being parseable here and for their order below; the
+                // string itself is stored as given, not normalized.
                 if (!DateTime.TryParse(backtest_start_date, out _))
                 {
                     return SYSAFEN_ToolResult.Error(
@@ -315,6 +315,18 @@ BEISPIEL: Name und Trade Fee ändern
                         new { backtest_end_date });
                 }
                 configDict["backtestEndDate"] = backtest_end_date;
+            }
+            // As in create_strategy, the range after this update must end after it starts; a
+            // stored date is compared with the new one.
+            if ((backtest_start_date != null || backtest_end_date != null)
+                && configDict.TryGetValue("backtestStartDate", out var startValue) && DateTime.TryParse(startValue?.ToString(), out var start)
+                && configDict.TryGetValue("backtestEndDate", out var endValue) && DateTime.TryParse(endValue?.ToString(), out var end)
+                && end <= start)
+            {
+                return SYSAFEN_ToolResult.Error(
+                    "VALIDATION_ERROR",
+                    "backtest_end_date muss nach backtest_start_date liegen.",
+                    new { backtest_start_date = startValue?.ToString(), backtest_end_date = endValue?.ToString() });
             }
             // Decimal and bool values are boxed into the object dictionary and serialize as JSON
             // numbers and booleans.

@@ -1316,6 +1316,9 @@ Beispiele für Warnungen:
         // Inject expression raw.
         cfg["expression"] = expr;
 
+        // debugOutputs (named debug series, as lint_dsl_json advises) are kept raw as well.
+        if (root.TryGetProperty("debugOutputs", out var debugOutputs)) cfg["debugOutputs"] = debugOutputs;
+
         // Allow session override (both support shapes)
         if (root.TryGetProperty("session", out var sessionEl) && sessionEl.ValueKind == JsonValueKind.Object)
         {
@@ -1562,12 +1565,24 @@ BEISPIEL: Jeden Tag vom 01.07.2022 bis 01.01.2023 um 9:35:
         [Description("UseClosest")] bool use_closest = false,
         [Description("AllowedTimeSpan in ms")] int allowed_time_span_ms = 0)
     {
-        if (!DateTime.TryParse(from_date, out _) || !DateTime.TryParse(to_date, out _))
+        if (!DateTime.TryParse(from_date, out var from) || !DateTime.TryParse(to_date, out var to))
         {
             return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Datum muss im Format 'YYYY-MM-DD' sein.", new { from_date, to_date });
         }
 
+        // Same checks as create_weekday_trigger: an ordered range and times 'HH:mm'.
+        if (to < from)
+        {
+            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "to_date muss nach from_date liegen.", new { from_date, to_date });
+        }
+
         var timesList = times_of_day.Split(',').Select(t => t.Trim()).ToList();
+        var invalidTime = timesList.FirstOrDefault(t => !TimeOnly.TryParse(t, out _));
+        if (invalidTime != null)
+        {
+            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", $"Ungültiges Zeitformat '{invalidTime}'. Verwende 'HH:mm' (z.B. '10:15').", new { invalid_time = invalidTime });
+        }
+
         var dateRangeJson = JsonSerializer.Serialize(new
         {
             fromDate = from_date,
@@ -2766,6 +2781,13 @@ Rückgabe ist JSON: { ok, violations:[], stats:{...} }")]
             }
 
             parsed = (ft.GetInt32(), mt.GetString() ?? "", mj.GetString() ?? "{}");
+            // An interval trigger counts as the trigger it wraps (schedule or condition), as in validate_strategy_readiness.
+            var inner = parsed.MainType == "SYSAFEN_IntervalTrigger" ? JsonSerializer.Deserialize<JsonElement>(parsed.MainJson) : default;
+            if (inner.ValueKind == JsonValueKind.Object && inner.TryGetProperty("mainTriggerType", out var it) && it.ValueKind == JsonValueKind.String
+                && inner.TryGetProperty("mainTriggerJson", out var ij) && ij.ValueKind == JsonValueKind.String)
+            {
+                parsed = (parsed.FireType, it.GetString() ?? "", ij.GetString() ?? "{}");
+            }
             return true;
         }
         catch
