@@ -16,48 +16,22 @@ public static class SYSAFEN_ToolResult
         string? name = null,
         object? data = null,
         IEnumerable<string>? warnings = null,
-        IEnumerable<string>? nextActions = null,
-        object? dataObject = null,
-        object? documentId = null,
-        object? info = null,
-        IEnumerable<string>? next_actions = null,
-        IEnumerable<string>? nextSteps = null,
-        IEnumerable<string>? nextCalls = null)
+        IEnumerable<string>? next_actions = null)
     {
-        return Envelope(entityType, id ?? documentId, name, data ?? info ?? dataObject, warnings,
-            nextActions ?? next_actions ?? nextSteps ?? nextCalls);
-    }
-
-    /// <summary>The form with operationId/display, as the leg tools call it.</summary>
-    public static string Ok(
-        string operationId,
-        long? id,
-        string? display = null,
-        object? data = null,
-        IEnumerable<string>? warnings = null,
-        IEnumerable<string>? nextActions = null,
-        object? dataObject = null,
-        IEnumerable<string>? nextHints = null)
-    {
-        return Envelope(operationId, id, display, data ?? dataObject, warnings, nextActions ?? nextHints);
+        return JsonSerializer.Serialize(new
+        {
+            ok = true,
+            entity = entityType,
+            id,
+            name,
+            data,
+            warnings = warnings?.ToArray() ?? Array.Empty<string>(),
+            next_actions = next_actions?.ToArray() ?? Array.Empty<string>()
+        }, _options);
     }
 
     public static string Error(string code, string message, object? details = null)
     {
         return JsonSerializer.Serialize(new { ok = false, code, message, details }, _options);
-    }
-
-    private static string Envelope(string? entity, object? id, string? name, object? data, IEnumerable<string>? warnings, IEnumerable<string>? nextActions)
-    {
-        return JsonSerializer.Serialize(new
-        {
-            ok = true,
-            entity,
-            id,
-            name,
-            data,
-            warnings = warnings?.ToArray() ?? Array.Empty<string>(),
-            next_actions = nextActions?.ToArray() ?? Array.Empty<string>()
-        }, _options);
     }
 }

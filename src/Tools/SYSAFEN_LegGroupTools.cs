@@ -71,7 +71,7 @@ public class SYSAFEN_LegGroupTools
                 slippage
             },
             warnings: new[] { "Leg group is created but not trade-ready until it has legs." },
-            nextActions: new[] { "create_leg", "quick_sell_put", "quick_sell_call", "list_legs" }
+            next_actions: new[] { "create_leg", "quick_sell_put", "quick_sell_call", "list_legs" }
         );
     }
 
@@ -178,8 +178,8 @@ public class SYSAFEN_LegGroupTools
         if (groups.Count == 0)
         {
             return SYSAFEN_ToolResult.Ok(
-                "leg_group_list", null, null, null, null, null,
-                new { strategyId = strategy_id, groups = Array.Empty<object>() }
+                "leg_group_list",
+                data: new { strategyId = strategy_id, groups = Array.Empty<object>() }
             );
         }
 
@@ -214,8 +214,8 @@ public class SYSAFEN_LegGroupTools
         }
 
         return SYSAFEN_ToolResult.Ok(
-            "leg_group_list", null, null, null, null, null,
-            new { strategyId = strategy_id, groups = result.ToArray() }
+            "leg_group_list",
+            data: new { strategyId = strategy_id, groups = result.ToArray() }
         );
     }
 }

@@ -208,9 +208,9 @@ Du gibst immer den POSITIVEN Wert an (z.B. 100 für 100 Punkte).")]
 
         // A value2 of 0 is shown as null, because 0 is the default when no second value applies.
         return SYSAFEN_ToolResult.Ok(
-            operationId: "leg",
+            entityType: "leg",
             id: id,
-            display: $"{execution_type} {optionTypeLabel}",
+            name: $"{execution_type} {optionTypeLabel}",
             data: new
             {
                 leg_id = id,
@@ -229,7 +229,7 @@ Du gibst immer den POSITIVEN Wert an (z.B. 100 für 100 Punkte).")]
                 value_adjusted = wasAdjusted
             },
             Array.Empty<string>(),
-            nextHints: new[] {
+            next_actions: new[] {
                 "create_leg (repeat for more legs)",
                 "create_data_indicator and/or create_dsl_indicator",
                 "create_weekday_trigger",
@@ -355,7 +355,7 @@ BEISPIEL: StopLoss entfernen
         if (clear_dsl_exit_json) changes.Add("DSL Exit: entfernt");
 
         return SYSAFEN_ToolResult.Ok(
-            operationId: "leg",
+            entityType: "leg",
             id: leg_id,
             data: new
             {
@@ -382,7 +382,7 @@ solltest du diese zuerst aktualisieren oder löschen!")]
         if (deleted)
         {
             return SYSAFEN_ToolResult.Ok(
-                operationId: "leg",
+                entityType: "leg",
                 id: leg_id,
                 data: new { deleted = true, leg_id = leg_id });
         }
@@ -406,9 +406,8 @@ solltest du diese zuerst aktualisieren oder löschen!")]
         if (legs.Count == 0)
         {
             return SYSAFEN_ToolResult.Ok(
-                operationId: "leg_list",
-                null, null, null, null, null,
-                new { group_id = group_id, legs = Array.Empty<object>() });
+                entityType: "leg_list",
+                data: new { group_id = group_id, legs = Array.Empty<object>() });
         }
 
         // Values are shown as stored, so put deltas and offsets appear negative. A value2 of 0 is
@@ -428,9 +427,8 @@ solltest du diese zuerst aktualisieren oder löschen!")]
         }).ToArray();
 
         return SYSAFEN_ToolResult.Ok(
-            operationId: "leg_list",
-            null, null, null, null, null,
-            new { group_id = group_id, legs = result });
+            entityType: "leg_list",
+            data: new { group_id = group_id, legs = result });
     }
 
     // ========== Convenience Methods ==========

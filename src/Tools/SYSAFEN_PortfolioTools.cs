@@ -23,8 +23,7 @@ public class SYSAFEN_PortfolioTools
 
         if (portfolios.Count == 0)
         {
-            return SYSAFEN_ToolResult.Ok("portfolio_list", null, null, null, null, null,
-                new { limit, items = Array.Empty<object>() });
+            return SYSAFEN_ToolResult.Ok("portfolio_list", data: new { limit, items = Array.Empty<object>() });
         }
 
         var rows = portfolios.Select(p => new
@@ -36,7 +35,7 @@ public class SYSAFEN_PortfolioTools
             updatedAt = p.UpdatedAt.ToString("yyyy-MM-dd HH:mm")
         }).ToArray();
 
-        return SYSAFEN_ToolResult.Ok("portfolio_list", null, null, null, null, null, new { limit, items = rows });
+        return SYSAFEN_ToolResult.Ok("portfolio_list", data: new { limit, items = rows });
     }
 
     [McpServerTool(Name = "get_portfolio")]
@@ -59,10 +58,8 @@ public class SYSAFEN_PortfolioTools
         return SYSAFEN_ToolResult.Ok("portfolio",
             portfolio.Id,
             portfolio.Name,
-            null,
-            null,
-            new[] { "list_portfolio_runs" },
-            new
+            next_actions: new[] { "list_portfolio_runs" },
+            data: new
             {
                 id = portfolio.Id,
                 name = portfolio.Name,
@@ -89,7 +86,7 @@ public class SYSAFEN_PortfolioTools
             id: portfolioId,
             name: name.Trim(),
             data: new { portfolioId, name = name.Trim(), description },
-            nextCalls: new[] { "list_runs", "add_run_to_portfolio" });
+            next_actions: new[] { "list_runs", "add_run_to_portfolio" });
     }
 
     [McpServerTool(Name = "update_portfolio")]
@@ -170,9 +167,9 @@ BEISPIEL: Beschreibung entfernen
 
         if (runs.Count == 0)
         {
-            return SYSAFEN_ToolResult.Ok("portfolio_runs", portfolio_id, null, null, null,
-                new[] { "add_run_to_portfolio", "list_runs" },
-                new { portfolioId = portfolio_id, portfolioName = portfolio.Name, limit, items = Array.Empty<object>() });
+            return SYSAFEN_ToolResult.Ok("portfolio_runs", portfolio_id,
+                next_actions: new[] { "add_run_to_portfolio", "list_runs" },
+                data: new { portfolioId = portfolio_id, portfolioName = portfolio.Name, limit, items = Array.Empty<object>() });
         }
 
         var rows = runs.Select(run => new
@@ -186,7 +183,7 @@ BEISPIEL: Beschreibung entfernen
             addedAt = run.AddedAt.ToString("yyyy-MM-dd HH:mm")
         }).ToArray();
 
-        return SYSAFEN_ToolResult.Ok("portfolio_runs", portfolio_id, null, null, null, null, new
+        return SYSAFEN_ToolResult.Ok("portfolio_runs", portfolio_id, data: new
         {
             portfolioId = portfolio_id,
             portfolioName = portfolio.Name,
@@ -234,7 +231,7 @@ BEISPIEL: Beschreibung entfernen
 
         return SYSAFEN_ToolResult.Ok("portfolio_run_link",
             data: new { portfolioId = portfolio_id, runId = run_id, added = true },
-            nextCalls: new[] { "list_portfolio_runs" });
+            next_actions: new[] { "list_portfolio_runs" });
     }
 
     [McpServerTool(Name = "remove_run_from_portfolio")]
@@ -300,7 +297,7 @@ Nutze dies, um run_id Werte zu finden, die du in Portfolios hinzufügen willst."
 
         if (runs.Count == 0)
         {
-            return SYSAFEN_ToolResult.Ok("run_list", null, null, null, null, null, new
+            return SYSAFEN_ToolResult.Ok("run_list", data: new
             {
                 strategyId = strategy_id,
                 status,
@@ -321,7 +318,7 @@ Nutze dies, um run_id Werte zu finden, die du in Portfolios hinzufügen willst."
             exitMode = run.ExitMode
         }).ToArray();
 
-        return SYSAFEN_ToolResult.Ok("run_list", null, null, null, null, null, new
+        return SYSAFEN_ToolResult.Ok("run_list", data: new
         {
             strategyId = strategy_id,
             status,
@@ -350,11 +347,7 @@ Nutze dies, um run_id Werte zu finden, die du in Portfolios hinzufügen willst."
 
         return SYSAFEN_ToolResult.Ok("run",
             run.Id,
-            null,
-            null,
-            null,
-            null,
-            new
+            data: new
             {
                 id = run.Id,
                 strategyId = run.StrategyId,

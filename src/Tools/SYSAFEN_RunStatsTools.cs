@@ -79,7 +79,7 @@ public class SYSAFEN_RunStatsTools
 
         // The effective settings are echoed back, so the caller can see which defaults were
         // applied.
-        return SYSAFEN_ToolResult.Ok("run_summary", run_id, null, null, null, null, new
+        return SYSAFEN_ToolResult.Ok("run_summary", run_id, data: new
         {
             run_id,
             settings,

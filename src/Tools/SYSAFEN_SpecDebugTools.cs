@@ -117,6 +117,6 @@ public sealed class SYSAFEN_SpecDebugTools
             repaired_spec_json = include_specs ? (repairedJson ?? rootJson) : null
         };
 
-        return SYSAFEN_ToolResult.Ok("dry_run_apply_strategy_spec_result", dataObject: payload);
+        return SYSAFEN_ToolResult.Ok("dry_run_apply_strategy_spec_result", data: payload);
     }
 }

@@ -154,9 +154,9 @@ ENTERPRISE:
 
         return SYSAFEN_ToolResult.Ok(
             "strategy",
-            documentId: id,
+            id: id,
             name: name,
-            info: new
+            data: new
             {
                 strategy_id = id,
                 name,
@@ -172,7 +172,7 @@ ENTERPRISE:
             {
                 "Strategy is created but not run-ready until leg groups, legs, indicators and triggers exist."
             },
-            nextSteps: new[]
+            next_actions: new[]
             {
                 "create_leg_group",
                 "create_leg or quick_*",
@@ -195,8 +195,8 @@ ENTERPRISE:
         {
             return SYSAFEN_ToolResult.Ok(
                 "strategy",
-                documentId: strategy_id,
-                info: new
+                id: strategy_id,
+                data: new
                 {
                     deleted = true,
                     strategy_id
@@ -364,8 +364,8 @@ BEISPIEL: Name und Trade Fee ändern
 
         return SYSAFEN_ToolResult.Ok(
             "strategy",
-            documentId: strategy_id,
-            info: new
+            id: strategy_id,
+            data: new
             {
                 updated_strategy_id = strategy_id,
                 updated_fields = changes.ToArray()
@@ -484,7 +484,7 @@ BEISPIEL: Name und Trade Fee ändern
         // The details are one preformatted text block inside data, not structured fields.
         return SYSAFEN_ToolResult.Ok(
             "strategy_details",
-            documentId: strategy_id,
+            id: strategy_id,
             data: new
             {
                 details = result

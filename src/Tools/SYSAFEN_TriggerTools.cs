@@ -2357,12 +2357,7 @@ Wenn du den letzten Trigger löschst, funktioniert der Indikator nicht mehr.")]
         {
             return SYSAFEN_ToolResult.Ok(
                 "indicator_trigger_list",
-                null,
-                null,
-                null,
-                null,
-                null,
-                new
+                data: new
                 {
                     strategyId = strategy_id,
                     indicators = Array.Empty<object>()
@@ -2415,12 +2410,7 @@ Wenn du den letzten Trigger löschst, funktioniert der Indikator nicht mehr.")]
 
         return SYSAFEN_ToolResult.Ok(
             "indicator_trigger_list",
-            null,
-            null,
-            null,
-            null,
-            null,
-            new
+            data: new
             {
                 strategyId = strategy_id,
                 indicators = indicatorPayload.ToArray()
