@@ -47,7 +47,7 @@ cfgBuilder.AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
 cfgBuilder.AddJsonFile("appsettings.Development.json", optional: true, reloadOnChange: true);
 var configuration = cfgBuilder.Build();
 
-var logBuilder = WebApplication.CreateBuilder(new WebApplicationOptions
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
     Args = args,
     // IMPORTANT: MCP stdio uses stdout exclusively for JSON-RPC.
@@ -55,15 +55,13 @@ var logBuilder = WebApplication.CreateBuilder(new WebApplicationOptions
     EnvironmentName = Environments.Production
 });
 
-logBuilder.Logging.ClearProviders();
+builder.Logging.ClearProviders();
 
-logBuilder.Logging.AddConsole(consoleLogOptions =>
+builder.Logging.AddConsole(consoleLogOptions =>
 {
     // Force all console logs to stderr (defensive, even if console provider ever gets enabled).
     consoleLogOptions.LogToStandardErrorThreshold = LogLevel.Trace;
 });
-
-var builder = logBuilder;
 
 var transport = (Environment.GetEnvironmentVariable("SYSAFEN_MCP_TRANSPORT") ?? "STDIO").Trim().ToUpperInvariant();
 var httpUrls = Environment.GetEnvironmentVariable("SYSAFEN_MCP_HTTP_URL");
@@ -327,8 +325,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.
                 return SYSAFEN_ToolResult.Error(code ?? "VALIDATION_ERROR", message ?? "Spec ist ungültig.", details);
             }
 
-            var result = await _applyService.ApplyAsync(spec!, ctx);
-            return result;
+            return await _applyService.ApplyAsync(spec!, ctx);
         }
 
         // Back-compat wrapper for older clients/tests that pass a JSON string argument.
@@ -342,8 +339,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.
                 return SYSAFEN_ToolResult.Error(code ?? "VALIDATION_ERROR", message ?? "Spec ist ungültig.", details);
             }
 
-            var result = await _applyService.ApplyAsync(spec!, ctx);
-            return result;
+            return await _applyService.ApplyAsync(spec!, ctx);
         }
 
         private static string ApplyServerSideSpecDefaults(string specJsonText, SYSAFEN_ApplyContext? ctx, string? contextJsonText)
@@ -524,8 +520,7 @@ Falls Entities noch keinen Key haben (alte Strategien), werden stabile Fallback-
         public async Task<string> ExportStrategySpec(
             [Description("ID der Strategie")] long strategy_id)
         {
-            var json = await _exportService.ExportAsync(strategy_id);
-            return json;
+            return await _exportService.ExportAsync(strategy_id);
         }
     }
 

@@ -59,9 +59,7 @@ namespace DalvaRia
 
             // The cast assumes ExecuteTool returns Task<string>. Any other return type throws
             // InvalidCastException here.
-            var t = (Task<string>)taskObj;
-            var res = await t;
-            return res;
+            return await (Task<string>)taskObj;
         }
 
         /// <summary>
@@ -75,9 +73,7 @@ namespace DalvaRia
                 return new List<object>();
             }
 
-            var toolsObj = _getAvailableToolsMethod.Invoke(null, null);
-            var tools = (List<object>?)toolsObj;
-            return tools ?? new List<object>();
+            return (List<object>?)_getAvailableToolsMethod.Invoke(null, null) ?? new List<object>();
         }
     }
 }

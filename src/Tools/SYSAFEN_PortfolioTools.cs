@@ -119,7 +119,7 @@ BEISPIEL: Beschreibung entfernen
                 new { portfolio_id });
         }
 
-        var changes = new System.Collections.Generic.List<string>();
+        var changes = new List<string>();
         if (name != null) changes.Add($"Name: '{name.Trim()}'");
         if (description != null) changes.Add($"Beschreibung: aktualisiert");
         if (clear_description) changes.Add($"Beschreibung: entfernt");

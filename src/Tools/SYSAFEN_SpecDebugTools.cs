@@ -53,23 +53,23 @@ public sealed class SYSAFEN_SpecDebugTools
         string? canonicalJson = null;
         // The gate pass runs first, and the schedule-host pass works on its output. After each
         // rewrite the JSON is parsed again so later steps see a consistent spec and root text.
-        if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(rootJson, out var tmp1, out var a1))
+        if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(rootJson, out var gateJson, out var gateActions))
         {
-            canonicalActions.AddRange(a1);
-            if (!_parser.TryParseV1(tmp1, out var s1, out errorCode, out errorMsg, out details))
+            canonicalActions.AddRange(gateActions);
+            if (!_parser.TryParseV1(gateJson, out var gateSpec, out errorCode, out errorMsg, out details))
                 return SYSAFEN_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (gate).", null);
-            specToUse = s1!;
+            specToUse = gateSpec!;
             rootJson = specToUse.RootRaw.GetRawText();
         }
 
         // This pass is skipped without effect when nothing is redundant, and rootJson stays
         // unchanged.
-        if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(rootJson, out var tmp2, out var a2))
+        if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(rootJson, out var hostJson, out var hostActions))
         {
-            canonicalActions.AddRange(a2);
-            if (!_parser.TryParseV1(tmp2, out var s2, out errorCode, out errorMsg, out details))
+            canonicalActions.AddRange(hostActions);
+            if (!_parser.TryParseV1(hostJson, out var hostSpec, out errorCode, out errorMsg, out details))
                 return SYSAFEN_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (schedule host).", null);
-            specToUse = s2!;
+            specToUse = hostSpec!;
             rootJson = specToUse.RootRaw.GetRawText();
         }
 
@@ -89,15 +89,15 @@ public sealed class SYSAFEN_SpecDebugTools
             // the previous spec and its validation result are kept.
             for (var attempt = 1; attempt <= 2 && !validation.IsOk; attempt++)
             {
-                if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(specToUse, validation, out var tmpRepaired, out var actions))
+                if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(specToUse, validation, out var repaired, out var actions))
                     break;
 
                 repairedActions.AddRange(actions);
-                if (!_parser.TryParseV1(tmpRepaired, out var s3, out _, out _, out _))
+                if (!_parser.TryParseV1(repaired, out var repairedSpec, out _, out _, out _))
                     break;
 
-                specToUse = s3!;
-                repairedJson = tmpRepaired;
+                specToUse = repairedSpec!;
+                repairedJson = repaired;
                 validation = _validator.Validate(specToUse);
             }
         }

@@ -268,7 +268,7 @@ Beispiele für Warnungen:
         {
             if (TryDetectDslSchemaPayload(dsl_json, out var schemaDetails))
             {
-                var schemaText = JsonSerializer.Serialize(new
+                return JsonSerializer.Serialize(new
                 {
                     ok = false,
                     error_code = "DSL_LINT_EXPECTS_SPEC_NOT_SCHEMA",
@@ -276,8 +276,6 @@ Beispiele für Warnungen:
                     details = schemaDetails,
                     hint = "Baue eine DSL Spec wie { dslSpec: { engineVersion:'1', outputType:'Decimal', expression:{ kind:'...', ... } } } und übergib DIESE an lint_dsl_json."
                 }, new JsonSerializerOptions { WriteIndented = true });
-
-                return schemaText;
             }
 
             if (TryDetectInvalidOutputTypeJson(dsl_json, out var invalidOutputType))
@@ -825,7 +823,7 @@ Beispiele für Warnungen:
                 if (iff.ThenExpression is SYSAFEN_DslConstantBoolExpression thenBool &&
                     iff.ElseExpression is SYSAFEN_DslConstantBoolExpression elseBool)
                 {
-                    if (thenBool.Value == true && elseBool.Value == false)
+                    if (thenBool.Value && !elseBool.Value)
                     {
                         warnings.Add("Unnötiges Muster: if(Bedingung){true}else{false}. Nutze direkt die Bedingung als Bool.");
                     }
@@ -2024,7 +2022,7 @@ WICHTIG:
 
         var mainTriggerType = "SYSAFEN_IntervalTrigger";
 
-        object mainConfig = new
+        var mainConfig = new
         {
             intervalMs = intervalMs,
             maxHits = maxHits,
@@ -2599,7 +2597,7 @@ Rückgabe ist JSON: { ok, violations:[], stats:{...} }")]
         var indicators = await _db.ListIndicatorsAsync(strategy_id);
 
         // Gather all triggers for all indicators
-        var triggersByIndicator = new Dictionary<long, System.Collections.Generic.List<TriggerInfo>>();
+        var triggersByIndicator = new Dictionary<long, List<TriggerInfo>>();
         foreach (var ind in indicators)
         {
             var triggers = await _db.ListTriggersAsync(ind.Id);
@@ -2666,7 +2664,7 @@ Rückgabe ist JSON: { ok, violations:[], stats:{...} }")]
                     else
                     {
                         // Check that the dependent indicator has a schedule trigger (so timestamps are deterministic)
-                        if (!IndicatorHasScheduleTrigger(depId, ref triggersByIndicator))
+                        if (!IndicatorHasScheduleTrigger(depId, triggersByIndicator))
                         {
                             violations.Add(new
                             {
@@ -2908,7 +2906,7 @@ Rückgabe ist JSON: { ok, violations:[], stats:{...} }")]
             || string.Equals(mainTriggerType, "SYSAFEN_IntervalTrigger", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IndicatorHasScheduleTrigger(long indicatorId, ref Dictionary<long, System.Collections.Generic.List<TriggerInfo>> triggersByIndicator)
+    private static bool IndicatorHasScheduleTrigger(long indicatorId, Dictionary<long, List<TriggerInfo>> triggersByIndicator)
     {
         if (!triggersByIndicator.TryGetValue(indicatorId, out var triggers))
         {
